@@ -62,6 +62,7 @@ namespace SolneRo.GDSUpdate {
             if (!BriderexRegistry.IsRegistryInstalled()) {
                 BriderexUtilities.InstallRegistry();
             }
+            GetValuesFromRegistry();
             // Taken before any rows are read, so files changed during the run fall inside the next
             // incremental window.
             dateOfThisUpdate = DateTime.Now;
