@@ -65,6 +65,9 @@ namespace SolneRo.GoogleDesktopSearch
             SetFileSystemWatcherDetails();
         }
 
+        // Mono raises the watcher's events on several threads at once; one at a time keeps the
+        // debounce below whole.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void fileSystemWatcher_Changed(object sender, FileSystemEventArgs e)
         {
             // Debounce: a change is acted on only if more than TimeSpanAllowed seconds have passed
@@ -171,6 +174,7 @@ namespace SolneRo.GoogleDesktopSearch
             // BriderexGDSService
             // 
             this.CanShutdown = true;
+            this.CanPauseAndContinue = true;
             this.ServiceName = "BriderexGoogleDesktopService";
             ((System.ComponentModel.ISupportInitialize)(this.fileSystemWatcher)).EndInit();
 

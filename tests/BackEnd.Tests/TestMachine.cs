@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Data.Sqlite;
 
@@ -87,12 +88,12 @@ namespace BackEnd.Tests
         }
 
         /// <summary>
-        /// Starts a program of the build under Mono on this machine, as the README does, and
-        /// returns what it printed.
+        /// Starts a command in the build's folder on this machine, as the README does.
         /// </summary>
-        public Process Start(string program, string arguments, bool redirect = true)
+        public Process Start(string command, string arguments, bool redirect = true)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(BinFolder, program) + "\" " + arguments);
+            ProcessStartInfo startInfo = new ProcessStartInfo(command, arguments);
+            startInfo.WorkingDirectory = BinFolder;
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = redirect;
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -102,15 +103,23 @@ namespace BackEnd.Tests
             return Process.Start(startInfo);
         }
 
-        public string GDSUpdate(string arguments)
+        /// <summary>
+        /// Runs a command to its end and returns what it printed.
+        /// </summary>
+        public string Run(string command, string arguments)
         {
-            using (Process process = Start("GDSUpdate.exe", arguments))
+            using (Process process = Start(command, arguments))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 LastExitCode = process.ExitCode;
                 return output;
             }
+        }
+
+        public string GDSUpdate(string arguments)
+        {
+            return Run("mono", "GDSUpdate.exe " + arguments);
         }
 
         public int LastExitCode { get; private set; }
@@ -151,12 +160,34 @@ namespace BackEnd.Tests
 
         public string EventLog()
         {
+            return string.Join("\n", EventLogEntries());
+        }
+
+        public int EventLogCount(string message)
+        {
+            return EventLogEntries().Count(entry => entry.Contains(message));
+        }
+
+        private IEnumerable<string> EventLogEntries()
+        {
             string folder = Path.Combine(Root, "eventlog");
             if (!Directory.Exists(folder))
             {
-                return "";
+                return new string[0];
             }
-            return string.Join("\n", Directory.GetFiles(folder, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
+            return Directory.GetFiles(folder, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText);
+        }
+
+        /// <summary>
+        /// Waits up to the given seconds for the condition, and returns it.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(seconds); !condition() && DateTime.Now < end; )
+            {
+                Thread.Sleep(200);
+            }
+            return condition();
         }
 
         public void Dispose()
