@@ -93,7 +93,7 @@ namespace SolneRo.GoogleDesktopSearch
                     startInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
                     // The service does not wait for the update process or check how it ends.
-                    Process.Start(startInfo);
+                    Process.Start(startInfo)?.Dispose();
                 }
             } 
         }

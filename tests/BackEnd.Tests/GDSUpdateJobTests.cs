@@ -54,15 +54,17 @@ namespace BackEnd.Tests
             machine.AddRecord(1, "beach photo.png", new DateTime(2026, 12, 1, 10, 0, 0), TestMachine.Image(218, 100));
             machine.AddRecord(2, "notes.txt", new DateTime(2026, 12, 1, 10, 0, 0));
             machine.AddRecord(3, "Photos", new DateTime(2026, 12, 1, 10, 0, 0), null, true);
+            machine.Execute("INSERT INTO Node (ID, Created, Modified, Accessed, Size, IsFolder) VALUES (4, $date, $date, $date, 10, 0)",
+                "$date", new DateTime(2026, 11, 2, 9, 0, 0));
             machine.GDSUpdate("-register");
 
             string output = machine.GDSUpdate("-update Full");
 
             Assert.Contains("Briderex Desktop Search data updated successfully", output);
             Assert.Contains("Search Google Desktop for \"DL Document\"", output);
-            Assert.Equal("2", machine.RegistryValue("LAST_UPDATE_NUMBER_OF_DOCUMENTS"));
+            Assert.Equal("3", machine.RegistryValue("LAST_UPDATE_NUMBER_OF_DOCUMENTS"));
             Assert.Equal("success", machine.RegistryValue("LAST_UPDATE_RESULT"));
-            Assert.Equal(2, machine.SentEvents().Count);
+            Assert.Equal(3, machine.SentEvents().Count);
             string photo = machine.SentEvents()[0];
             Assert.Contains("uri=briderex://d/beach+photo.png?MediaTitle=Holiday&MediaType=DVD&FileSize=2048&", photo);
             Assert.Contains("title=beach photo.png", photo);
@@ -72,6 +74,7 @@ namespace BackEnd.Tests
                 Assert.Equal(new Size(109, 75), thumbnail.Size);
             }
             Assert.DoesNotContain("thumbnail", machine.SentEvents()[1]);
+            Assert.Contains("uri=briderex://d/?FileSize=10&", machine.SentEvents()[2]);
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace BackEnd.Tests
                 "$thumbnail", image == null ? (object)DBNull.Value : id);
         }
 
-        private void Execute(string sql, params object[] parameters)
+        public void Execute(string sql, params object[] parameters)
         {
             using (SqliteConnection connection = new SqliteConnection("Data Source=" + CatalogueFile))
             {

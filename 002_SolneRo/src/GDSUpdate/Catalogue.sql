@@ -14,13 +14,13 @@ CREATE TABLE Thumbnail (
 
 CREATE TABLE Node (
     ID int NOT NULL PRIMARY KEY,
-    Name nvarchar(255) NOT NULL,
-    Comments ntext NOT NULL,
+    Name nvarchar(255),
+    Comments ntext,
     Created datetime NOT NULL,
     Modified datetime NOT NULL,
     Accessed datetime NOT NULL,
     Size bigint NOT NULL,
     IsFolder bit NOT NULL,
-    MediaID int NOT NULL REFERENCES Media (ID),
+    MediaID int REFERENCES Media (ID),
     ThumbnailID int REFERENCES Thumbnail (ID)
 );

@@ -85,21 +85,22 @@ public class FileDetails
     }   
 
     /// <summary>
-    /// Columns 0, 1, 6, 7 and 8 must be non-null strings, and 2, 3, 4 and 9 non-null dates, because
-    /// casting DBNull to string or calling GetDateTime on it throws.
+    /// Columns 2, 3 and 4 must be non-null dates, because calling GetDateTime on DBNull throws. A
+    /// null string column reads as empty, and the date caught of a node with no media row as
+    /// DateTime.MinValue.
     /// </summary>
     public void InsertDetails(IDataReader reader)
     {
-        name = (string)reader.GetValue(0);
-        comments = (string)reader.GetValue(1);
+        name = reader.GetValue(0).ToString();
+        comments = reader.GetValue(1).ToString();
         dateCreated = reader.GetDateTime(2);
         dateModified = reader.GetDateTime(3);
         dateLastAccessed = reader.GetDateTime(4);
         size = reader.GetValue(5).ToString();
-        mediaTitle = (string)reader.GetValue(6);
-        mediaType = (string)reader.GetValue(7);
-        subLocation = (string)reader.GetValue(8);
-        dateCaught = reader.GetDateTime(9);
+        mediaTitle = reader.GetValue(6).ToString();
+        mediaType = reader.GetValue(7).ToString();
+        subLocation = reader.GetValue(8).ToString();
+        dateCaught = reader.IsDBNull(9) ? DateTime.MinValue : reader.GetDateTime(9);
         ID = reader.GetValue(10).ToString();
         thumbnailID = reader.GetValue(11).ToString();
         // thumbnailExists ends up true only when a resized JPEG was actually produced.
@@ -180,6 +181,8 @@ public class FileDetails
             // JPEG output matches what GetThumbnailFormat reports.
             bitm.Save(outputMemStream, ImageFormat.Jpeg);
             g.Dispose();
+            bitm.Dispose();
+            image.Dispose();
             return outputMemStream.ToArray();
         }
         catch

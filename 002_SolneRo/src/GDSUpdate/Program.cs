@@ -52,6 +52,8 @@ namespace SolneRo.GDSUpdate
                                 desktopUpdater.ReadAndIndex();
                                 Console.WriteLine("Ended: " + DateTime.Now);
                             }
+                            // Keeps the mutex, and so its ownership, alive until the run has ended.
+                            GC.KeepAlive(m);
                             break;
                         case "-help":
                         case "--help":

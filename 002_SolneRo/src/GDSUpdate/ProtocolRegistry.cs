@@ -21,6 +21,8 @@ namespace SolneRo.GDSUpdate
             // %1 receives the whole URL, and the quotes keep paths containing spaces as single
             // arguments.
             shellKey.SetValue("", "\"" + AppDomain.CurrentDomain.BaseDirectory + "SolneRoProtocolHelper.exe\" \"%1\"");
+            shellKey.Close();
+            rootKey.Close();
         }
 
         public static void RemoveKeys()
