@@ -77,8 +77,7 @@ namespace SolneRo.GDSUpdate {
         /// </summary>
         public void ReadAndIndex() {
             
-            IDBManager sourceDBManager = null;
-            sourceDBManager = new DBManager(DataProvider.SqlServerCe);
+            IDBManager sourceDBManager = new DBManager(DataProvider.SqlServerCe);
             GetConnectionString(sourceDBManager);
 
             // One FileDetails instance is refilled for every row, so nothing may keep a reference
@@ -173,8 +172,8 @@ namespace SolneRo.GDSUpdate {
                 BriderexRegistry.WriteKeyValue(BriderexRegistry.GDSKeys.LAST_UPDATE_RESULT.ToString(), failureMessage);
             } else {
                 Console.WriteLine(string.Format(Properties.Resources.SuccessMessage,DateTime.Now));
-                string placeholderText = ConfigurationManager.AppSettings["UpdateProcessLookForText"];
-                Console.WriteLine(placeholderText);
+                string lookForText = ConfigurationManager.AppSettings["UpdateProcessLookForText"];
+                Console.WriteLine(lookForText);
                 BriderexRegistry.WriteKeyValue(BriderexRegistry.GDSKeys.LAST_UPDATE_RESULT.ToString(), successMessage);
             }
         }

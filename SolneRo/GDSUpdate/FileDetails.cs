@@ -143,11 +143,8 @@ public class FileDetails
             float ratio = 0;
             int sourceX = 0, sourceY = 0, destX = 0, destY = 0;
 
-            float nPercentW = 0;
-            float nPercentH = 0;
-
-            nPercentW = ((float)Width / (float)sourceWidth);
-            nPercentH = ((float)Height / (float)sourceHeight);
+            float nPercentW = (float)Width / sourceWidth;
+            float nPercentH = (float)Height / sourceHeight;
 
             // if we have to pad the height pad both the top and the bottom
             // with the difference between the scaled height and the desired height
@@ -238,7 +235,7 @@ public class FileDetails
         // Size
         message.Append(Resources.File_Size);
         message.Append("=");
-        message.Append(size.ToString());
+        message.Append(size);
         message.Append("&");
         // DateModified
         message.Append(Resources.File_LastModified);
@@ -276,7 +273,7 @@ public class FileDetails
         // DateCaught
         message.Append(FormatItem(Resources.File_DateCaught, dateCaught.ToString("u")));
         // Size
-        message.Append(FormatItem(Resources.File_Size, size.ToString()));
+        message.Append(FormatItem(Resources.File_Size, size));
         // DateModified
         message.Append(FormatItem(Resources.File_LastModified, dateModified.ToString("u")));
 
@@ -291,9 +288,8 @@ public class FileDetails
     public string GetSQLQuery(UpdateExtent updateExtent, DateTime dateOfLastUpdate)
     {
         string sql;
-        string dbType;
         // dbType is fixed here, so only the SQL Server CE branches are ever taken.
-        dbType = "sqlserverce";
+        string dbType = "sqlserverce";
 
         // A full update returns the unfiltered query.
         if (updateExtent == UpdateExtent.Full && dbType == "sqlserver")
